@@ -152,9 +152,9 @@ namespace eg.gui
 
             if (m_httpReconnectingClient != null)
             {
-                // Only feedback uses the reconnecting client and its retry; status and IMDS calls
+                // Only feedback uses the reconnecting client, reading its response; status and IMDS calls
                 // go through the plain HttpClient with a single attempt.
-                response = m_httpReconnectingClient.PostJson(m_feedbackUri, jsonMessage, (int)m_responseTimeout, withRetry: true);
+                response = m_httpReconnectingClient.PostJson(m_feedbackUri, jsonMessage, (int)m_responseTimeout, withResponse: true);
             }
 
             return response;

@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using AwsResources;
+using static eg.gui.AwsResources;
 using Newtonsoft.Json;
 using NLog;
 
