@@ -1,0 +1,40 @@
+using System.Collections.Generic;
+using System.Reflection;
+using CPI.DirectoryServices;
+using eg.aim.agent;
+using Xunit;
+
+namespace eg.Tests
+{
+    public class AgentTests
+    {
+        readonly Agent m_agent = new Agent(NLog.LogManager.GetLogger("AgentTests"));
+
+        DN Checker(string name)
+        {
+            return (DN)typeof(Agent).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(m_agent);
+        }
+
+        [Fact]
+        public void SignerSubjectMatchesCheckerInAnyOrderAndQuoting()
+        {
+            // Mono prints a subject country first and quotes values that hold commas.
+            var subject = new DN("C=US, S=Example State, L=Example City, O=\"Amazon Web Services, Inc.\", CN=\"Amazon Web Services, Inc.\"");
+            Assert.True(m_agent.HasRDNs(subject, Checker("bellatiaDNChecker").RDNs));
+            Assert.False(m_agent.HasRDNs(subject, Checker("bellatiaAltDNChecker").RDNs));
+
+            var withExtraOU = new DN("C=US, S=Example State, L=Example City, O=Amazon Services LLC, OU=Software Services, OU=Extra, CN=Amazon Services LLC");
+            Assert.True(m_agent.HasRDNs(withExtraOU, Checker("bellatiaAltDNChecker").RDNs));
+
+            var lacksLocality = new DN("C=US, S=Example State, O=\"Amazon Web Services, Inc.\", CN=\"Amazon Web Services, Inc.\"");
+            Assert.False(m_agent.HasRDNs(lacksLocality, Checker("bellatiaDNChecker").RDNs));
+        }
+
+        [Fact]
+        public void UnsignedFileFailsSignatureCheck()
+        {
+            var checkers = new List<DN> { Checker("bellatiaDNChecker"), Checker("bellatiaAltDNChecker") };
+            Assert.False(m_agent.CheckSignature(typeof(Agent).Assembly.Location, checkers));
+        }
+    }
+}
