@@ -574,7 +574,7 @@ namespace eg.aim
             var additionalHeaders_forToken = new Dictionary<string, string>();
             additionalHeaders_forToken.Add("X-aws-ec2-metadata-token-ttl-seconds", "30");
 
-            Uri uri_forToken = new Uri("http://169.254.169.254/latest/api/token");
+            Uri uri_forToken = new Uri(string.Format("http://{0}/latest/api/token", Configuration.IMDSHost));
 
             var content_forToken = RequestContent(uri_forToken, HttpMethod.Put, null, HttpCompletionOption.ResponseContentRead, additionalHeaders_forToken);
             string token = await content_forToken.ReadAsStringAsync();

@@ -22,16 +22,16 @@ namespace eg.cli
         const string AIM_ENDPOINT_STATUS_URL = "/status";
 
         /// <summary>
-        /// Link-local metadata address; the token request and both attachment reads go to this
-        /// host.
+        /// Link-local metadata address, the default of the imdsHost setting; the token request and
+        /// both attachment reads go to that host.
         /// </summary>
         const string IMDS_HOST = "169.254.169.254";
         const string IMDS_ATTACHMENTS_URL = "/latest/meta-data/elastic-gpus/associations";
-        const string IMDS_ATTACHMENTS_URI = "http://" + IMDS_HOST + ":" + IMDS_ATTACHMENTS_URL;
         const string AIM_STATUS_URI = "http://" + AIM_ENDPOINT_HOST + ":" + AIM_ENDPOINT_PORT + AIM_ENDPOINT_STATUS_URL;
 
         // Configuration 'flags'
         const string CONF_USE_IMDS_ONLY = "useIMDSOnly";
+        const string CONF_IMDS_HOST = "imdsHost";
         const bool DEFAULT_USE_IMDS_ONLY = true;
         /// <summary>
         /// Applied per request in RequestContent, so one metadata read (token plus GET) can wait up
@@ -57,7 +57,7 @@ namespace eg.cli
         dynamic m_jsonAttachment;
 
         public EGInquirer()
-            : this(IMDS_ATTACHMENTS_URI, AIM_STATUS_URI)
+            : this("http://" + IMDSHost + IMDS_ATTACHMENTS_URL, AIM_STATUS_URI)
         {
         }
 
@@ -242,7 +242,7 @@ namespace eg.cli
         {
             // Session Oriented Tokens are required only for an http PUT call
             // to retrieve the required token
-            string imdsV2TokenUrl = "http://" + IMDS_HOST + "/latest/api/token";
+            string imdsV2TokenUrl = "http://" + IMDSHost + "/latest/api/token";
             var tokenExtraHeaders = new Dictionary<string, string>
                 {
                     { "X-aws-ec2-metadata-token-ttl-seconds", "30" }
@@ -298,6 +298,14 @@ namespace eg.cli
         public static bool UseIMDSOnly
         {
             get { return GetValue<bool>(CONF_USE_IMDS_ONLY, DEFAULT_USE_IMDS_ONLY); }
+        }
+
+        /// <summary>
+        /// host[:port] of the instance metadata service.
+        /// </summary>
+        public static string IMDSHost
+        {
+            get { return GetValue<string>(CONF_IMDS_HOST, IMDS_HOST); }
         }
 
         /// <summary>

@@ -31,14 +31,9 @@ namespace eg.gui
         private const string IMDS_HOST = "169.254.169.254";
         private const string IMDS_ATTACHMENTS_URL = "/latest/meta-data/elastic-gpus/associations";
         private const string IMDS_INSTANCE_TYPE_URL = "/latest/meta-data/instance-type";
-        /// <summary>
-        /// The ":" between host and path leaves an empty port, which Uri accepts and treats as the
-        /// default port 80.
-        /// </summary>
-        private const string IMDS_ATTACHMENTS_URI = "http://" + IMDS_HOST + ":" + IMDS_ATTACHMENTS_URL;
-        private const string IMDS_INSTANCE_TYPE_URI = "http://" + IMDS_HOST + ":" + IMDS_INSTANCE_TYPE_URL;
         private const string AIM_STATUS_URI = "http://" + AIM_ENDPOINT_HOST + ":" + AIM_ENDPOINT_PORT + AIM_ENDPOINT_STATUS_URL;
         private const string CONF_USE_IMDS_ONLY = "useIMDSOnly";
+        private const string CONF_IMDS_HOST = "imdsHost";
         private const bool DEFAULT_USE_IMDS_ONLY = true;
         private const int DEFAULT_RESPONSE_TIMEOUT = 5000;
         private const string EG_REGISTRY_SUBKEY = "SOFTWARE\\Amazon\\EC2ElasticGPUs";
@@ -66,7 +61,7 @@ namespace eg.gui
         /// <summary>
         /// Initializes a new instance of the <see cref="EGInquirer"/> class.
         /// </summary>
-        public EGInquirer() : this(IMDS_ATTACHMENTS_URI, AIM_STATUS_URI) { }
+        public EGInquirer() : this("http://" + IMDSHost + IMDS_ATTACHMENTS_URL, AIM_STATUS_URI) { }
 
         /// <summary>
         /// Initializes a new instance of the <see cref="EGInquirer"/> class.
@@ -80,7 +75,7 @@ namespace eg.gui
             m_attachmentsUri = attachmentsUri != null ? new Uri(attachmentsUri) : null;
             m_statusUri = statusUri != null ? new Uri(statusUri) : null;
             m_feedbackUri = new Uri($"http://{DEFAULT_GAM_HOST}{DEFAULT_GAM_FEEDBACK_URL}");
-            m_instanceTypeUri = new Uri(IMDS_INSTANCE_TYPE_URI);
+            m_instanceTypeUri = new Uri("http://" + IMDSHost + IMDS_INSTANCE_TYPE_URL);
             m_responseTimeout = DEFAULT_RESPONSE_TIMEOUT;
             m_instanceInfo = new InstanceInfo();
 
@@ -306,7 +301,7 @@ namespace eg.gui
         private async Task<string> GetImdsData(Uri uri)
         {
             // First fetch a token
-            var resourceUri = new Uri("http://169.254.169.254/latest/api/token");
+            var resourceUri = new Uri("http://" + IMDSHost + "/latest/api/token");
             var additionalHeaders = new Dictionary<string, string>();
             // The token lives 30 seconds and a fresh one is fetched for every metadata read, so no
             // token caching or expiry handling is needed.
@@ -391,6 +386,17 @@ namespace eg.gui
                 // An absent, blank or unparsable setting leaves IMDS mode on, because
                 // DEFAULT_USE_IMDS_ONLY is true.
                 return GetValue<bool>(CONF_USE_IMDS_ONLY, DEFAULT_USE_IMDS_ONLY);
+            }
+        }
+
+        /// <summary>
+        /// Gets the host[:port] of the instance metadata service.
+        /// </summary>
+        public static string IMDSHost
+        {
+            get
+            {
+                return GetValue<string>(CONF_IMDS_HOST, IMDS_HOST);
             }
         }
 
