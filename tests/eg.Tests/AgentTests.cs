@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using CPI.DirectoryServices;
 using eg.aim.agent;
@@ -31,10 +32,22 @@ namespace eg.Tests
         }
 
         [Fact]
-        public void UnsignedFileFailsSignatureCheck()
+        public void SignatureCheckPassesOnlyAnIntactTrustedSignature()
         {
             var checkers = new List<DN> { Checker("bellatiaDNChecker"), Checker("bellatiaAltDNChecker") };
-            Assert.False(m_agent.CheckSignature(typeof(Agent).Assembly.Location, checkers));
+            string folder = TestSettings.NewFolder("packages");
+            string signed = Packages.Signed(Path.Combine(folder, "signed.msi"));
+            Assert.True(m_agent.CheckSignature(signed, checkers));
+
+            Assert.False(m_agent.CheckSignature(Packages.Unsigned(Path.Combine(folder, "unsigned.msi")), checkers));
+
+            string altered = Path.Combine(folder, "altered.msi");
+            byte[] bytes = File.ReadAllBytes(signed);
+            bytes[1024] ^= 1;
+            File.WriteAllBytes(altered, bytes);
+            Assert.False(m_agent.CheckSignature(altered, checkers));
+
+            Assert.False(m_agent.CheckSignature(signed, new List<DN> { Checker("partnerDNChecker") }));
         }
     }
 }

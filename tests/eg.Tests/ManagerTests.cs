@@ -1,8 +1,13 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using eg.aim;
+using Microsoft.Win32;
 using Xunit;
 
 namespace eg.Tests
@@ -27,8 +32,98 @@ namespace eg.Tests
         }
     }
 
+    /// <summary>
+    /// The manager started as the service host starts it (OnStart), and stopped at the end.
+    /// </summary>
+    sealed class ManagerRun : IDisposable
+    {
+        readonly ApplicationInstanceManager m_manager = new ApplicationInstanceManager();
+
+        public ManagerRun()
+        {
+            Directory.CreateDirectory(Configuration.DownloadPath);
+            Status.Current = null;
+            Call("OnStart", new object[] { null });
+        }
+
+        void Call(string method, object[] args)
+        {
+            typeof(ApplicationInstanceManager).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(m_manager, args);
+        }
+
+        public static void WaitForStatus(Status expected)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (Status.Current != expected && watch.Elapsed < TimeSpan.FromSeconds(60))
+            {
+                Thread.Sleep(50);
+            }
+            Assert.Equal(expected.Value, Status.Current?.Value);
+        }
+
+        public void Dispose()
+        {
+            Call("OnStop", null);
+        }
+    }
+
     public class ManagerTests
     {
+        const string OPENGL_LIBRARY_PACKAGE = "EC2ElasticGPUs_OGL-1.1.0.msi";
+
+        static string CatalogueWith(Func<string, string> package)
+        {
+            string catalogue = TestSettings.NewFolder("catalogue");
+            package(Path.Combine(catalogue, OPENGL_LIBRARY_PACKAGE));
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Amazon\EC2ElasticGPUs\" + Component.OPENGL_LIBRARY.Id))
+            {
+                key.SetValue("Version", "1.0");
+            }
+            return catalogue;
+        }
+
+        static StubServer Imds()
+        {
+            TestSettings.Set("useIMDSOnly", "true");
+            return StubServer.Imds("--attachment", "egpu-test", "--gas", "127.0.0.1:" + StubServer.GAS_PORT);
+        }
+
+        [Fact]
+        public void StartUpdatesThroughAgentLoadsRedirectorAndHeartbeatFollowsGam()
+        {
+            string catalogue = CatalogueWith(Packages.Signed);
+            using (Imds())
+            using (new ManagerRun())
+            {
+                using (StubServer.Gas("--catalogue", catalogue))
+                {
+                    // OK needs: versions synchronized with nothing newer left, redirector loaded, heartbeat answered.
+                    ManagerRun.WaitForStatus(Status.OK);
+                    Assert.Equal("1.1.0", Component.OPENGL_LIBRARY.GetInstalledVersion());
+                }
+                ManagerRun.WaitForStatus(Status.ERROR_EGPU_CONNECTIVITY);
+                using (StubServer.Gas("--catalogue", catalogue, "--health", "IMPAIRED"))
+                {
+                    ManagerRun.WaitForStatus(Status.ERROR_GA_HEALTH);
+                }
+            }
+        }
+
+        [Fact]
+        public void UnsignedPackageIsRefusedByAgentAndUpdateFails()
+        {
+            string catalogue = CatalogueWith(Packages.Unsigned);
+            using (Imds())
+            using (StubServer.Gas("--catalogue", catalogue))
+            using (new ManagerRun())
+            {
+                ManagerRun.WaitForStatus(Status.ERROR_UPDATE);
+            }
+            Assert.Equal("1.0", Component.OPENGL_LIBRARY.GetInstalledVersion());
+            string agentLog = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "egaimagent.log"));
+            Assert.Contains("Signature check failed on package " + Path.Combine(Configuration.DownloadPath, OPENGL_LIBRARY_PACKAGE), agentLog);
+        }
+
         [Fact]
         public async Task StatusEndpointAnswersPostOnlyWithVersionAndStatus()
         {
