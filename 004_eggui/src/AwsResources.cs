@@ -110,8 +110,18 @@ namespace eg.gui
             
                 // Every cache miss adds the font data to pfc again, so Families[0] is the family
                 // from the first load; later copies add memory without adding a new family.
-                return new Font(pfc.Families[0], size, GraphicsUnit.Pixel);
-                
+                Font font = new Font(pfc.Families[0], size, GraphicsUnit.Pixel);
+                try
+                {
+                    font.GetHeight();
+                }
+                catch (ArgumentException)
+                {
+                    // libgdiplus (Mono) cannot measure a family of a private collection; the
+                    // installed family of the same name, if any, stands in for it.
+                    font = new Font(font.Name, size, GraphicsUnit.Pixel);
+                }
+                return font;
             }
             
         }

@@ -297,17 +297,33 @@ namespace eg.gui
         {
             // On .NET Framework, Process.Start with a URL goes through the shell, which opens the
             // user's default handler for the link.
-            System.Diagnostics.Process.Start(LINK_HELP_GENERAL);
+            OpenLink(LINK_HELP_GENERAL);
         }
 
         private void linkLblReadMore_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            System.Diagnostics.Process.Start(LINK_HELP_DETAILED);
+            OpenLink(LINK_HELP_DETAILED);
         }
 
         private void linkLblTerms_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            System.Diagnostics.Process.Start(LINK_TERMS_OF_USE);
+            OpenLink(LINK_TERMS_OF_USE);
+        }
+
+        /// <summary>
+        /// Mono (6.8) never reaches its xdg-open fallback when started with a URL, so off Windows
+        /// the opener is named.
+        /// </summary>
+        private static void OpenLink(string url)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                System.Diagnostics.Process.Start("xdg-open", url);
+            }
+            else
+            {
+                System.Diagnostics.Process.Start(url);
+            }
         }
 
         private void linkLblFeedback_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
