@@ -125,6 +125,32 @@ namespace eg.Tests
         }
 
         [Fact]
+        public void SettingsBelowTheirMinimumOrUnreadableTakeTheDefault()
+        {
+            try
+            {
+                TestSettings.Set("heartbeatInterval", "200");
+                Assert.Equal(30000, Configuration.HeartbeatInterval);
+                TestSettings.Set("heartbeatInterval", "500");
+                Assert.Equal(500, Configuration.HeartbeatInterval);
+                TestSettings.Set("responseTimeout", "-1");
+                Assert.Equal(-1, Configuration.ResponseTimeout);
+                TestSettings.Set("responseTimeout", "-2");
+                Assert.Equal(5000, Configuration.ResponseTimeout);
+                TestSettings.Set("networkMaxRetries", "many");
+                Assert.Equal(10, Configuration.NetworkMaxRetries);
+                TestSettings.Set("useIMDSOnly", "");
+                Assert.True(Configuration.UseIMDSOnly);
+                Assert.Null(Configuration.GASHost);
+            }
+            finally
+            {
+                TestSettings.Set("responseTimeout", "");
+                TestSettings.Set("networkMaxRetries", "1");
+            }
+        }
+
+        [Fact]
         public async Task StatusEndpointAnswersPostOnlyWithVersionAndStatus()
         {
             using (new StatusEndpoint(Status.CONNECTING_EGPU))

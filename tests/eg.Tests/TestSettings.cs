@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.IO;
 using System.Reflection;
@@ -40,16 +39,17 @@ namespace eg.Tests
         }
 
         /// <summary>
-        /// The programs read their settings through ConfigurationManager.AppSettings; a test
-        /// changes them in place, for its own run.
+        /// The programs read their settings through ConfigurationManager.AppSettings, of which Mono
+        /// hands out a new copy on each read: a test changes them in the cached configuration,
+        /// for its own run.
         /// </summary>
         public static void Set(string key, string value)
         {
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase)
-                .GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic)
-                .SetValue(settings, false);
-            settings.Set(key, value);
+            object system = typeof(ConfigurationManager).GetProperty("ConfigurationSystem", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            var configuration = (System.Configuration.Configuration)system.GetType().GetProperty("Configuration", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(system);
+            KeyValueConfigurationCollection settings = configuration.AppSettings.Settings;
+            settings.Remove(key);
+            settings.Add(key, value);
         }
     }
 }
