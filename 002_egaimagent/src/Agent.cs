@@ -110,12 +110,13 @@ namespace eg.aim.agent {
         }
 
         // Keep the package open for reading only (no writers, no delete/rename)
-        // from the signature check until msiexec has finished with it
+        // from the signature check until msiexec has finished with it, or, when not waiting for
+        // it, until msiexec has started
         using (FileStream package = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read)) {
           // Check signature
           m_logger.Info("Performing signature check on package {0}", filename);
-          // The signature is checked while the package is held open, so msiexec installs the same
-          // bytes that were checked.
+          // The signature is checked while the package is held open, so a waited-for msiexec
+          // installs the same bytes that were checked.
           if (!CheckSignature(filename)) {
             m_logger.Error("Signature check failed on package {0}", filename);
             Stop();
@@ -136,18 +137,20 @@ namespace eg.aim.agent {
           if (waitForExit) {
             installer.WaitForExit();
             // The file is overwritten on each run. If the download folder is missing, the write
-            // throws, the throw is only logged, and Stop is not called.
+            // throws, and the throw is logged and stops the service.
             File.WriteAllText(AgentAction.INSTALL_PACKAGE.ExitCodeFile, installer.ExitCode.ToString());
             m_logger.Debug("msiexec exit code: {0}", installer.ExitCode);
             installer.Close();
             Stop();
           } else {
-            installer.WaitForExit();
+            installer.Close();
+            Stop();
           }
         }
 
       } catch (Exception ex) {
         m_logger.Error("Unable to perform package installation:{0}\n{1}", ex.Message, ex.StackTrace);
+        Stop();
       }
     }
 

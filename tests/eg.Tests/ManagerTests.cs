@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
+using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using eg.aim;
@@ -71,11 +72,12 @@ namespace eg.Tests
     {
         const string OPENGL_LIBRARY_PACKAGE = "EC2ElasticGPUs_OGL-1.1.0.msi";
 
-        static string CatalogueWith(Func<string, string> package)
+        static string CatalogueWith(Func<string, string> package, Component component = null)
         {
+            component = component ?? Component.OPENGL_LIBRARY;
             string catalogue = TestSettings.NewFolder("catalogue");
-            package(Path.Combine(catalogue, OPENGL_LIBRARY_PACKAGE));
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Amazon\EC2ElasticGPUs\" + Component.OPENGL_LIBRARY.Id))
+            package(Path.Combine(catalogue, component.Id + "-1.1.0.msi"));
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Amazon\EC2ElasticGPUs\" + component.Id))
             {
                 key.SetValue("Version", "1.0");
             }
@@ -122,6 +124,25 @@ namespace eg.Tests
             Assert.Equal("1.0", Component.OPENGL_LIBRARY.GetInstalledVersion());
             string agentLog = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "egaimagent.log"));
             Assert.Contains("Signature check failed on package " + Path.Combine(Configuration.DownloadPath, OPENGL_LIBRARY_PACKAGE), agentLog);
+        }
+
+        [Fact]
+        public void SelfUpdateIsHandedToTheAgentWhichStopsWithoutWaitingForTheInstaller()
+        {
+            string catalogue = CatalogueWith(Packages.Signed, Component.AIM);
+            using (Imds())
+            using (StubServer.Gas("--catalogue", catalogue))
+            using (new ManagerRun())
+            {
+                var agent = new eg.aim.ServiceController(Configuration.ExecutorServiceName);
+                Stopwatch watch = Stopwatch.StartNew();
+                while ((Component.AIM.GetInstalledVersion() != "1.1.0" || agent.Status != ServiceControllerStatus.Stopped) && watch.Elapsed < TimeSpan.FromSeconds(60))
+                {
+                    Thread.Sleep(50);
+                }
+                Assert.Equal("1.1.0", Component.AIM.GetInstalledVersion());
+                Assert.Equal(ServiceControllerStatus.Stopped, agent.Status);
+            }
         }
 
         [Fact]
