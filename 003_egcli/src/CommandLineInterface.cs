@@ -192,8 +192,14 @@ namespace eg.cli
             finally
             {
                 // Restart happens in finally so that an exception from GetEGStatus still schedules
-                // the next poll instead of leaving Run blocked on the event.
-                if (keepTrying)
+                // the next poll, or ends the wait once the deadline has passed, instead of leaving
+                // Run blocked on the event.
+                if (keepTrying && TimeoutExpired())
+                {
+                    m_timeoutReached = true;
+                    m_syncPoint.Set();
+                }
+                else if (keepTrying)
                 {
                     m_timer.Start();
                 }
