@@ -97,7 +97,7 @@ namespace eg.gui
                 else
                 {
                     // No IMDS available, fall back to a local address
-                    m_gasUri = new Uri("http://" + AIM_ENDPOINT_HOST + "/2007");
+                    m_gasUri = new Uri("http://" + AIM_ENDPOINT_HOST + ":2007");
                 }
             }
             else

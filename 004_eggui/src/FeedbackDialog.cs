@@ -127,15 +127,18 @@ namespace eg.gui
         }
 
         /// <summary>
-        /// Closing only hides the form: cancelling keeps this instance alive so it can be shown
+        /// A user's close only hides the form: cancelling keeps this instance alive so it can be shown
         /// again, and the reset puts the placeholder back and clears the stars for the next use.
         /// </summary>
         private void FeedbackDialog_FormClosing(object sender, FormClosingEventArgs e)
         {
             ResetNotes();
             resetDialog();
-            Hide();
-            e.Cancel = true;
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                Hide();
+                e.Cancel = true;
+            }
         }
 
         protected override void Dispose(bool disposing)

@@ -145,12 +145,16 @@ namespace eg.gui
         }
 
         /// <summary>
-        /// Only stops polling; the icon and dialogs are not released here.
+        /// Stops polling for good: a callback still running cannot re-arm the disposed timer. The
+        /// icon and dialogs are not released here.
         /// </summary>
         public void Dispose()
         {
             if (this.m_timer != null)
+            {
                 this.m_timer.Stop();
+                this.m_timer.Dispose();
+            }
         }
     }
 }

@@ -82,8 +82,8 @@ namespace eg.gui
                     }
                 }
 
-                // Without a response read, the post is fire-and-forget and the server's status
-                // code is never checked.
+                // Without withResponse the reply is not read, but the response is still obtained and
+                // closed: that sends the post and frees the connection, and an error status throws.
                 if (withResponse)
                 {
                     using (System.Net.HttpWebResponse webResponse = (HttpWebResponse)(request.GetResponse()))
@@ -93,6 +93,10 @@ namespace eg.gui
                             response = streamReader.ReadToEnd();
                         }
                     }
+                }
+                else
+                {
+                    request.GetResponse().Close();
                 }
             }
             catch (Exception exception)

@@ -287,10 +287,13 @@ namespace eg.gui
 
         private void InfoDialog_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // Cancelling keeps the form and its controls alive, so a later Show reuses them. This
-            // applies to every close request, whatever its CloseReason.
-            Hide();
-            e.Cancel = true;
+            // Cancelling keeps the form and its controls alive, so a later Show reuses them. Only a
+            // user's close is cancelled; an application exit or a Windows shutdown or logoff closes it.
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                Hide();
+                e.Cancel = true;
+            }
         }
 
         private void linkLblHelp_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)

@@ -64,8 +64,11 @@ namespace eg.gui
 
         private void NotificationDialog_FormClosing(object sender, FormClosingEventArgs e)
         {
-            Hide();
-            e.Cancel = true;
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                Hide();
+                e.Cancel = true;
+            }
         }
     }
 }

@@ -49,6 +49,8 @@ namespace eg.gui
         public void SetStatus(EGStatus status)
         {
             string tooltip = TOOLTIP_BASE_MESSAGE;
+            // Each resource lookup makes a new icon, so the one it replaces is released below.
+            System.Drawing.Icon previous = this.m_icon.Icon;
             // CONNECTIVITY_ERROR and any other unmapped value share the out-of-service icon and
             // text.
             switch (status.AsGuiStatus())
@@ -72,6 +74,7 @@ namespace eg.gui
                     break;
             }
             this.SetTooltip(tooltip);
+            previous?.Dispose();
         }
 
         /// <summary>

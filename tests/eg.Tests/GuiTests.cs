@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -150,6 +151,40 @@ namespace eg.Tests
                 Assert.Equal(0, stars.score);
                 Assert.False(submit.Enabled);
                 Assert.False(notes.Enabled);
+            }
+        }
+
+        [Fact]
+        public void WithoutImdsFeedbackGoesToTheLocalGasAndPostsWithoutReadingTheReply()
+        {
+            string feedbackFile = Path.Combine(TestSettings.NewFolder("gam"), "feedback.log");
+            TestSettings.Set("useIMDSOnly", "true");
+            using (StubServer.LocalGas("--feedback", feedbackFile))
+            {
+                new EGInquirer().SendFeedback("{\"Feedback\": \"UX\"}");
+                var client = new eg.gui.HttpReconnectingClient();
+                client.SetProxy(new WebProxy(new Uri("http://127.0.0.1:" + StubServer.LOCAL_GAS_PORT), false));
+                client.PostJson(new Uri("http://gam:8080/gam/rest/feedback"), "{\"Feedback\": \"BUG\"}", 5000, withResponse: false);
+                Assert.Equal(new[] { "{\"Feedback\": \"UX\"}", "{\"Feedback\": \"BUG\"}" }, File.ReadAllLines(feedbackFile));
+            }
+        }
+
+        [Fact]
+        public void DialogsHideOnTheUsersCloseButCloseOnExitShutdownOrLogoff()
+        {
+            TestSettings.Set("useIMDSOnly", "false");
+            using (var info = new InfoDialog(new EGInquirer()))
+            using (var notification = new NotificationDialog())
+            {
+                foreach (Form form in new Form[] { info, Field<FeedbackDialog>(info, "m_feedback"), notification })
+                {
+                    foreach (CloseReason reason in new[] { CloseReason.UserClosing, CloseReason.ApplicationExitCall, CloseReason.WindowsShutDown })
+                    {
+                        var closing = new FormClosingEventArgs(reason, false);
+                        typeof(Form).GetMethod("OnFormClosing", NON_PUBLIC).Invoke(form, new object[] { closing });
+                        Assert.Equal(reason == CloseReason.UserClosing, closing.Cancel);
+                    }
+                }
             }
         }
 

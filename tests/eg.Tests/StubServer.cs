@@ -14,6 +14,10 @@ namespace eg.Tests
     {
         public const int IMDS_PORT = 18169;
         public const int GAS_PORT = 18180;
+        /// <summary>
+        /// The GUI's local GAS port when IMDS is unavailable.
+        /// </summary>
+        public const int LOCAL_GAS_PORT = 2007;
 
         readonly Process m_process;
 
@@ -35,6 +39,11 @@ namespace eg.Tests
         public static StubServer Gas(params string[] args)
         {
             return new StubServer("gas.py", GAS_PORT, args);
+        }
+
+        public static StubServer LocalGas(params string[] args)
+        {
+            return new StubServer("gas.py", LOCAL_GAS_PORT, args);
         }
 
         public static string RepositoryRoot
