@@ -559,7 +559,7 @@ namespace eg.aim
             m_logger.Debug("Downloading file in {0}", filepath);
             var content = GetContent(uri, HttpCompletionOption.ResponseHeadersRead);
             FileStream stream = new FileStream(filepath, FileMode.Create, FileAccess.Write, FileShare.None);
-            await content.CopyToAsync(stream).ContinueWith((task) => { stream.Close(); });
+            await content.CopyToAsync(stream).ContinueWith((task) => { stream.Close(); task.Wait(); });
             return new FileInfo(filepath);
         }
 
@@ -654,7 +654,7 @@ namespace eg.aim
         /// <exception cref="Exception">Thrown when the agent service killed itself for an unknown reason, or if it failed to write its exit code on disk</exception>
         int RunSystemExecutorAction(AgentAction action, string[] args, bool waitForExit)
         {
-            var service = new ServiceController(Configuration.ExecutorServiceName);
+            using var service = new ServiceController(Configuration.ExecutorServiceName);
             if (service.Status != ServiceControllerStatus.Stopped)
             {
                 throw new InvalidOperationException(string.Format("Unable to launch service {0} since it is not stopped", Configuration.ExecutorServiceName));

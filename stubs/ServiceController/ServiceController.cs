@@ -10,7 +10,7 @@ using System.ServiceProcess;
 
 namespace eg.aim
 {
-    internal sealed class ServiceController
+    internal sealed class ServiceController : IDisposable
     {
         /// <summary>
         /// The exe of each service this machine knows, as the service control manager has it.
@@ -70,6 +70,13 @@ namespace eg.aim
         /// Status is read from the process each time, so there is nothing to refresh.
         /// </summary>
         public void Refresh()
+        {
+        }
+
+        /// <summary>
+        /// A controller holds no handle of its own here; the service's process is shared.
+        /// </summary>
+        public void Dispose()
         {
         }
     }
