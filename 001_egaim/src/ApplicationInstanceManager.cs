@@ -371,7 +371,6 @@ namespace eg.aim
 
         internal SynchronizationStatus SynchronizeVersions()
         {
-            SynchronizationStatus status;
             bool retry;
             bool rebootRequired = false;
             do
@@ -399,8 +398,7 @@ namespace eg.aim
                     cc = JsonConvert.DeserializeObject<JsonComponentsContainer>(content_uriInfo);
                     if (cc.components.Count == 0)
                     {
-                        status = rebootRequired ? SynchronizationStatus.REBOOT : SynchronizationStatus.OK;
-                        return status;
+                        return rebootRequired ? SynchronizationStatus.REBOOT : SynchronizationStatus.OK;
                     }
                     JsonComponent comp = cc.components[0];
                     var compUri = new Uri(string.Format("http://{0}{1}", Configuration.GAMHost, comp.path));
@@ -414,8 +412,7 @@ namespace eg.aim
                     {
                         // Don't wait for Driver Agent service to exit because we will be stopped by the installer
                         RunSystemExecutorAction(AgentAction.INSTALL_PACKAGE, new[] { downloadedFile.FullName, bool.FalseString }, false);
-                        status = SynchronizationStatus.UPDATESELF;
-                        return status;
+                        return SynchronizationStatus.UPDATESELF;
                     }
                     int exitCode = RunSystemExecutorAction(AgentAction.INSTALL_PACKAGE, new[] { downloadedFile.FullName, bool.TrueString }, true);
                     CleanupDirectory(Configuration.DownloadPath);
@@ -428,8 +425,7 @@ namespace eg.aim
                             break;
                         case ERROR.ERROR_INSTALL_ALREADY_RUNNING:
                             m_logger.Warn("Component {0} installation failed because another installation is in progress on this machine (ERROR_INSTALL_ALREADY_RUNNING)", comp.id);
-                            status = SynchronizationStatus.INSTALL_RUNNING_RETRY;
-                            return status;
+                            return SynchronizationStatus.INSTALL_RUNNING_RETRY;
                         case ERROR.ERROR_SUCCESS_REBOOT_REQUIRED:
                             m_logger.Info("Component {0} installed successfully but host reboot has been requested", comp.id);
                             retry = true;
@@ -443,15 +439,13 @@ namespace eg.aim
                 catch (HttpRequestException e)
                 {
                     m_logger.Error("Unable to complete versions synchronization with host {0} through {1}: {2}", Configuration.GAMHost, m_gasUri, e.Message);
-                    status = SynchronizationStatus.FAILED_RETRY;
-                    return status;
+                    return SynchronizationStatus.FAILED_RETRY;
                 }
                 catch (AggregateException e)
                 {
                     Exception ex = e.GetBaseException();
                     m_logger.Error("Unable to complete versions synchronization with host {0} through {1}: {2}", Configuration.GAMHost, m_gasUri, ex.InnerException != null ? ex.InnerException.Message : ex.Message);
-                    status = SynchronizationStatus.FAILED_RETRY;
-                    return status;
+                    return SynchronizationStatus.FAILED_RETRY;
                 }
                 catch (JsonReaderException)
                 {
@@ -475,8 +469,7 @@ namespace eg.aim
                 }
 
             } while (retry);
-            status = SynchronizationStatus.FAILED;
-            return status;
+            return SynchronizationStatus.FAILED;
         }
 
         internal int SendHeartbeat()

@@ -70,8 +70,7 @@ namespace eg.aim
         private const string DOWNLOAD_DIR = "download";
 
         /// <summary>
-        /// Unused by the members shown; the settings are read from app config and the registry
-        /// instead.
+        /// Unused: the settings are read from app config and the registry instead.
         /// </summary>
         [System.Runtime.InteropServices.DllImport("kernel32", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
         private static extern int GetPrivateProfileString(string section, string key, string defaultValue,
