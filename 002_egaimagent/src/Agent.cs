@@ -4,7 +4,6 @@ using CPI.DirectoryServices;
 
 using Diagnostics = System.Diagnostics;
 using Thread      = System.Threading.Thread;
-using ThreadStart = System.Threading.ThreadStart;
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
 using System;
@@ -58,26 +57,17 @@ namespace eg.aim.agent {
       try {
         Thread workerThread = null;
 
-        ThreadStart firstStart = null;
-        ThreadStart secondStart = null;
-
         AgentAction action = AgentAction.ValueOf(args[0]);
         m_logger.Debug("{0} action requested", action);
 
         // Fire off worker thread supplied with appropriate data
         if (action == AgentAction.INSTALL_PACKAGE) {
-          if (firstStart == null) {
-            firstStart = () => InstallComponent(new String[] { args[1], args[2] });
-          }
           // The work runs on its own thread so that OnStart returns to the service control manager
           // at once.
-          workerThread = new Thread(firstStart);
+          workerThread = new Thread(() => InstallComponent(new String[] { args[1], args[2] }));
           workerThread.Start();
         } else {
-          if (secondStart == null) {
-            secondStart = () => ManageFilterDriver(action);
-          }
-          workerThread = new Thread(secondStart);
+          workerThread = new Thread(() => ManageFilterDriver(action));
           workerThread.Start();
         }
       } catch (Exception ex) {
