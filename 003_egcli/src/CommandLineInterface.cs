@@ -116,8 +116,8 @@ namespace eg.cli
                 Console.WriteLine("TIMEOUT Reached after {0} ms", m_timeoutMs);
             }
 
-            InstanceInfo instancetInfo = m_inquirer.GetInstanceInfo();
-            Console.WriteLine("Egpu-id {0}\nEgpu-type {1}\nEG Version {2}", instancetInfo.Id, instancetInfo.Type, instancetInfo.Version);
+            InstanceInfo instanceInfo = m_inquirer.GetInstanceInfo();
+            Console.WriteLine("Egpu-id {0}\nEgpu-type {1}\nEG Version {2}", instanceInfo.Id, instanceInfo.Type, instanceInfo.Version);
             
             switch (status.AsOutputStatus())
             {

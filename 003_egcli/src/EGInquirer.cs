@@ -336,15 +336,15 @@ namespace eg.cli
             {
                 // Tries the 64-bit view first, then the 32-bit view, so installs from either
                 // bitness are found.
-                using (RegistryKey localMachine32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (RegistryKey localMachine64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 {
-                    RegistryKey key = localMachine32.OpenSubKey(subkeyName);
+                    RegistryKey key = localMachine64.OpenSubKey(subkeyName);
                     if (key == null)
                     {
                         // if not found try 32 bits
-                        using (RegistryKey localMachine64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+                        using (RegistryKey localMachine32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
                         {
-                            key = localMachine64.OpenSubKey(subkeyName);
+                            key = localMachine32.OpenSubKey(subkeyName);
                         }
                     }
                     // If neither view has the subkey, key is null and the thrown exception ends as
