@@ -149,7 +149,7 @@ namespace eg.gui
             {
                 // Only feedback uses the reconnecting client, reading its response; status and IMDS calls
                 // go through the plain HttpClient with a single attempt.
-                response = m_httpReconnectingClient.PostJson(m_feedbackUri, jsonMessage, (int)m_responseTimeout, withResponse: true);
+                response = m_httpReconnectingClient.PostJson(m_feedbackUri, jsonMessage, m_responseTimeout, withResponse: true);
             }
 
             return response;
@@ -307,16 +307,13 @@ namespace eg.gui
             // token caching or expiry handling is needed.
             additionalHeaders.Add("X-aws-ec2-metadata-token-ttl-seconds", "30");
             var tokenResponse = await RequestContent(resourceUri, HttpMethod.Put, null, HttpCompletionOption.ResponseContentRead, additionalHeaders).ReadAsStringAsync();
-            // The token is the raw response body and is passed unchanged as the header value of
-            // the data request.
-            var metatdataToken = tokenResponse;
 
             // Request the content using the token
             additionalHeaders = new Dictionary<string, string>();
-            additionalHeaders.Add("X-aws-ec2-metadata-token", metatdataToken);
-            var dataResponse = await RequestContent(uri, HttpMethod.Get, null, HttpCompletionOption.ResponseContentRead, additionalHeaders).ReadAsStringAsync();
-            var metadata = dataResponse;
-            return metadata;
+            // The token is the raw response body and is passed unchanged as the header value of
+            // the data request.
+            additionalHeaders.Add("X-aws-ec2-metadata-token", tokenResponse);
+            return await RequestContent(uri, HttpMethod.Get, null, HttpCompletionOption.ResponseContentRead, additionalHeaders).ReadAsStringAsync();
         }
 
         // Posts the specified JSON to the given URI, returns the response
