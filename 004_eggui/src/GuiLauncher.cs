@@ -23,9 +23,9 @@ namespace eg.gui
                 return;
             }
 
-            using (var tree = new GuiManager(inquirer))
+            using (var manager = new GuiManager(inquirer))
             {
-                tree.Start();
+                manager.Start();
                 // Message loop without a main form; it keeps running for the tray icon.
                 Application.Run();
             }
