@@ -253,7 +253,7 @@ namespace eg.aim
             {
                 int action_exit_code = RunSystemExecutorAction(AgentAction.LOAD_REDIRECTOR, null, true);
                 RemoveFile(AgentAction.LOAD_REDIRECTOR.ExitCodeFile);
-                if(action_exit_code != 0)
+                if(action_exit_code != ERROR.ERROR_SUCCESS)
                 {
                     Status.Current = Status.ERROR_LOAD_DRIVER;
                     m_logger.Error("Unable to load Filter Driver: exit code {0}", action_exit_code);
